@@ -6,6 +6,7 @@ using MySql.Data.MySqlClient;
 using NHibernate.Cfg;
 using PasswordManagementClient;
 using PasswordManagementCommon;
+using Environment = System.Environment;
 
 namespace Pegasus.Backend.Core.Repositories
 {
