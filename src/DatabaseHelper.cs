@@ -47,7 +47,6 @@ namespace Pegasus.Backend.Core.Repositories
         var connectionStringBuilder = new MySqlConnectionStringBuilder
         {
           Database = DefaultDatabaseName,
-          IntegratedSecurity = false,
           PersistSecurityInfo = false,
           Server = DefaultServerName,
           UserID = DefaultUserName,

@@ -217,7 +217,6 @@ namespace Pegasus.Backend.Core.Repositories.NHibernateSupport
             var connectionBuilder = new MySqlConnectionStringBuilder
             {
                 Database = DatabaseName,
-                IntegratedSecurity = UseIntegratedSecurity,
                 PersistSecurityInfo = false,
                 Server = Address,
             };
@@ -231,6 +230,7 @@ namespace Pegasus.Backend.Core.Repositories.NHibernateSupport
 
             if (UseIntegratedSecurity)
             {
+                connectionBuilder.IntegratedSecurity = true;
                 return connectionBuilder.ConnectionString;
             }
             
@@ -256,7 +256,6 @@ namespace Pegasus.Backend.Core.Repositories.NHibernateSupport
             var connectionBuilder = new MySqlConnectionStringBuilder
             {
                 Database = DefaultDatabaseName,
-                IntegratedSecurity = false,
                 PersistSecurityInfo = false,
                 Server = Address,
                 UserID = DatabaseUserName
