@@ -19,16 +19,7 @@ namespace Client.Utilities
 
     public override SecureString ReadJson(JsonReader reader, Type objectType, SecureString existingValue, bool hasExistingValue, JsonSerializer serializer)
     {
-      if (!(reader.Value is string text))
-      {
-        return null;
-      }
-      var value = new SecureString();
-      foreach (var character in text)
-      {
-        value.AppendChar(character);
-      }
-      return value;
+      return (reader.Value as string)?.Encrypt();
     }
   }
 

@@ -38,12 +38,7 @@ namespace PasswordManagementClient
         var fields = line.Split(' ', 3);
         if (fields.Length == 3 && fields[0] == target.ToString() && fields[1] == userName)
         {
-          var password = new SecureString();
-          foreach (var character in fields[2])
-          {
-            password.AppendChar(character);
-          }
-          return password;
+          return fields[2].Encrypt();
         }
       }
       throw new KeyNotFoundException($"The password service on {_server} holds no {target} password for {userName}.");
@@ -57,6 +52,16 @@ namespace PasswordManagementClient
 
   public static class SecureStringExtensions
   {
+    internal static SecureString Encrypt(this string value)
+    {
+      var secureString = new SecureString();
+      foreach (var character in value)
+      {
+        secureString.AppendChar(character);
+      }
+      return secureString;
+    }
+
     public static string Decrypt(this SecureString value)
     {
       var pointer = Marshal.SecureStringToGlobalAllocUnicode(value);
