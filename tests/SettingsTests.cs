@@ -162,6 +162,7 @@ namespace Pegasus.Backend.Core.Repositories.Tests
 
       Assert.Equal(typeof(MySQL55Dialect), DialectOf(Settings(SupportedDatabaseEngines.AuroraDB, "5.6.10a").ApplyConfiguration(new Configuration())));
       Assert.Equal(typeof(MySQL57Dialect), DialectOf(Settings(SupportedDatabaseEngines.AuroraDB, "5.7.12").ApplyConfiguration(new Configuration())));
+      Assert.Equal(typeof(MySQL57Dialect), DialectOf(Settings(SupportedDatabaseEngines.AuroraDB, "5.7").ApplyConfiguration(new Configuration())));
 
       var sqlServer = Settings(SupportedDatabaseEngines.SQLServer).ApplyConfiguration(new Configuration());
       var sqlServerConnection = new SqlConnectionStringBuilder(sqlServer.GetProperty(Environment.ConnectionString));
@@ -174,6 +175,7 @@ namespace Pegasus.Backend.Core.Repositories.Tests
       Assert.Equal(typeof(Oracle12cDialect), DialectOf(oracle));
       Assert.Equal(typeof(OracleManagedDataClientDriver), Type.GetType(oracle.GetProperty(Environment.ConnectionDriver)));
       Assert.Equal(typeof(Oracle10gDialect), DialectOf(Settings(SupportedDatabaseEngines.Oracle, "Oracle 11g").ApplyConfiguration(new Configuration())));
+      Assert.Equal(typeof(Oracle12cDialect), DialectOf(Settings(SupportedDatabaseEngines.Oracle, "19").ApplyConfiguration(new Configuration())));
 
       var brimerel = Settings(SupportedDatabaseEngines.BrimerelDatabase).ApplyConfiguration(new Configuration());
       var brimerelConnection = new MySqlConnectionStringBuilder(brimerel.GetProperty(Environment.ConnectionString));

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Data;
 using System.Diagnostics.CodeAnalysis;
 using System.IO.Abstractions;
 using System.Text.RegularExpressions;
@@ -85,9 +86,9 @@ namespace Pegasus.Backend.Core.Repositories.NHibernateSupport
                         break;
                     case SupportedDatabaseEngines.Oracle:
                         // The first run of digits in DatabaseVersion is the major version: "Oracle
-                        // 19.3.0" gives 19. If there are no such digits followed by a non-digit,
-                        // Result yields "$1" unchanged and int.Parse throws a FormatException.
-                        var ver = int.Parse(Regex.Match(DatabaseVersion, @"^\D*(\d+)\D.*$").Result("$1"));
+                        // 19.3.0" and "19" give 19. If there are no digits, Result throws a
+                        // NotSupportedException.
+                        var ver = int.Parse(Regex.Match(DatabaseVersion, @"^\D*(\d+)(\D.*)?$").Result("$1"));
                         if (ver >= 12)
                         {
                             c.Dialect<Oracle12cDialect>();
@@ -101,10 +102,10 @@ namespace Pegasus.Backend.Core.Repositories.NHibernateSupport
                         c.Driver<OracleManagedDataClientDriver>();
                         break;
                     case SupportedDatabaseEngines.AuroraDB:
-                        // Major and minor digits are joined before comparing: "5.7.12" gives "57",
-                        // "5,6" gives "56". A version with a two-digit minor such as "5.10.1"
-                        // joins to "510", which is treated as at least 57.
-                        var osstr = Regex.Match(DatabaseVersion, @"^\D*(\d+)[\.,](\d+)\D.*$").Result("$1$2");
+                        // Major and minor digits are joined before comparing: "5.7.12" and "5.7"
+                        // give "57", "5,6" gives "56". A version with a two-digit minor such as
+                        // "5.10.1" joins to "510", which is treated as at least 57.
+                        var osstr = Regex.Match(DatabaseVersion, @"^\D*(\d+)[\.,](\d+)(\D.*)?$").Result("$1$2");
                         if (int.Parse(osstr) >= 57)
                         {
                             c.Dialect<MySQL57Dialect>();
@@ -286,24 +287,22 @@ namespace Pegasus.Backend.Core.Repositories.NHibernateSupport
                 {
                     using (SafeAccessTokenHandle token = NetworkHelper.LogonUser(Account.UserName, Account.Password, Logon32Type.Service))
                     {
-                        WindowsIdentity.RunImpersonated(token, () =>
+                        return WindowsIdentity.RunImpersonated(token, () =>
                         {
                             using (var factory = config.BuildSessionFactory())
                             using (var session = factory.OpenSession())
                             {
-                                return session.IsConnected;
+                                return session.Connection.State == ConnectionState.Open;
                             }
                         });
                     }
                 }
 
-                // This also runs after the impersonated check, so with integrated security the
-                // connection is opened a second time under the process identity and that result is
-                // returned.
+                // Reading Connection opens it, so a wrong address or account fails here.
                 using (var factory = config.BuildSessionFactory())
                 using (var session = factory.OpenSession())
                 {
-                    return session.IsConnected;
+                    return session.Connection.State == ConnectionState.Open;
                 }
             }
             catch (Exception ex)
