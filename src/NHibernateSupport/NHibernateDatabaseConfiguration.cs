@@ -151,7 +151,7 @@ namespace Pegasus.Backend.Core.Repositories.NHibernateSupport
         {
             var connectionBuilder = new OracleConnectionStringBuilder
             {
-                // Balogna syntax (known as EZCONNECT). Port is optional.
+                // Easy Connect syntax (EZCONNECT). Port is optional.
                 DataSource = Port > 0 ? $"{Address}:{Port}/{DatabaseName}" : $"{Address}/{DatabaseName}",
                 PersistSecurityInfo = false,
                 UserID = "/"
@@ -184,7 +184,7 @@ namespace Pegasus.Backend.Core.Repositories.NHibernateSupport
         {
             var connectionBuilder = new SqlConnectionStringBuilder
             {
-                // Balogna syntax.
+                // Server,port syntax. Port is optional.
                 DataSource = Port > 0 ? $"{Address},{Port}" : Address,
                 InitialCatalog = DatabaseName,
                 IntegratedSecurity = UseIntegratedSecurity,
