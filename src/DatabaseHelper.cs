@@ -75,10 +75,10 @@ namespace Pegasus.Backend.Core.Repositories
       {
         Directory.CreateDirectory(commonDbPath);
       }
-      var dbName = Path.Combine(commonDbPath, "ndo_data.db");
+      var dbFilePath = Path.Combine(commonDbPath, "ndo_data.db");
 
       // Version 3 selects the SQLite 3 file format.
-      var connectionStringBuilder = new SQLiteConnectionStringBuilder { DataSource = dbName, Version = 3 };
+      var connectionStringBuilder = new SQLiteConnectionStringBuilder { DataSource = dbFilePath, Version = 3 };
       return new SessionFactoryBuilder().Config(cfg => cfg.DataBaseIntegration(c =>
                                                                                {
                                                                                  c.Dialect<global::NHibernate.Dialect.SQLiteDialect>();

@@ -88,8 +88,8 @@ namespace Pegasus.Backend.Core.Repositories.NHibernateSupport
                         // The first run of digits in DatabaseVersion is the major version: "Oracle
                         // 19.3.0" and "19" give 19. If there are no digits, Result throws a
                         // NotSupportedException.
-                        var ver = int.Parse(Regex.Match(DatabaseVersion, @"^\D*(\d+)(\D.*)?$").Result("$1"));
-                        if (ver >= 12)
+                        var majorVersion = int.Parse(Regex.Match(DatabaseVersion, @"^\D*(\d+)(\D.*)?$").Result("$1"));
+                        if (majorVersion >= 12)
                         {
                             c.Dialect<Oracle12cDialect>();
                         }
@@ -105,8 +105,8 @@ namespace Pegasus.Backend.Core.Repositories.NHibernateSupport
                         // Major and minor digits are joined before comparing: "5.7.12" and "5.7"
                         // give "57", "5,6" gives "56". A version with a two-digit minor such as
                         // "5.10.1" joins to "510", which is treated as at least 57.
-                        var osstr = Regex.Match(DatabaseVersion, @"^\D*(\d+)[\.,](\d+)(\D.*)?$").Result("$1$2");
-                        if (int.Parse(osstr) >= 57)
+                        var majorAndMinor = Regex.Match(DatabaseVersion, @"^\D*(\d+)[\.,](\d+)(\D.*)?$").Result("$1$2");
+                        if (int.Parse(majorAndMinor) >= 57)
                         {
                             c.Dialect<MySQL57Dialect>();
                         }
