@@ -4,6 +4,7 @@ using System.IO;
 using System.Security;
 using MySql.Data.MySqlClient;
 using NHibernate.Cfg;
+using NHibernate.Dialect;
 using PasswordManagementClient;
 using PasswordManagementCommon;
 using Environment = System.Environment;
@@ -55,7 +56,7 @@ namespace Pegasus.Backend.Core.Repositories
 
         return new SessionFactoryBuilder().Config(cfg => cfg.DataBaseIntegration(c =>
                                                                                  {
-                                                                                   c.Dialect<global::NHibernate.Dialect.MySQL57Dialect>();
+                                                                                   c.Dialect<MySQL57Dialect>();
                                                                                    c.ConnectionString = connectionStringBuilder.ConnectionString;
                                                                                  }));
       }
@@ -81,7 +82,7 @@ namespace Pegasus.Backend.Core.Repositories
       var connectionStringBuilder = new SQLiteConnectionStringBuilder { DataSource = dbFilePath, Version = 3 };
       return new SessionFactoryBuilder().Config(cfg => cfg.DataBaseIntegration(c =>
                                                                                {
-                                                                                 c.Dialect<global::NHibernate.Dialect.SQLiteDialect>();
+                                                                                 c.Dialect<SQLiteDialect>();
                                                                                  c.ConnectionString = connectionStringBuilder.ConnectionString;
                                                                                }));
     }

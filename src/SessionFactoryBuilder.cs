@@ -70,8 +70,7 @@ namespace Pegasus.Backend.Core.Repositories
       HbmMapping mapping = _mapper.CompileMappingForAllExplicitlyAddedEntities();
       _config.AddMapping(mapping);
 
-      var useIntegratedSecurity = databaseConfiguration.UseIntegratedSecurity;
-      if (!useIntegratedSecurity)
+      if (!databaseConfiguration.UseIntegratedSecurity)
       {
         return BuildSessionFactory();
       }

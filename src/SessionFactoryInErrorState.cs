@@ -29,12 +29,12 @@ namespace Pegasus.Backend.Core.Repositories
       throw new NotImplementedException();
     }
 
-    public Task EvictAsync(System.Type persistentClass, CancellationToken cancellationToken = default)
+    public Task EvictAsync(Type persistentClass, CancellationToken cancellationToken = default)
     {
       throw new NotImplementedException();
     }
 
-    public Task EvictAsync(System.Type persistentClass, object id, CancellationToken cancellationToken = default)
+    public Task EvictAsync(Type persistentClass, object id, CancellationToken cancellationToken = default)
     {
       throw new NotImplementedException();
     }
@@ -101,7 +101,7 @@ namespace Pegasus.Backend.Core.Repositories
     /// These are plain settable properties. Statistics and DefinedFilterNames stay null, and
     /// IsClosed stays false, unless someone sets them.
     /// </summary>
-    public global::NHibernate.Stat.IStatistics Statistics { get; set; }
+    public IStatistics Statistics { get; set; }
 
     public IStatelessSessionBuilder WithStatelessOptions()
     {

@@ -104,8 +104,7 @@ namespace Pegasus.Backend.Core.Repositories.NHibernateSupport
           {
             // Delete on the query runs as one bulk DELETE in the database without loading the
             // entities.
-            var items = session.Query<T>();
-            items.Delete();
+            session.Query<T>().Delete();
             transaction.Commit();
           }
           catch (NHibernateException)

@@ -226,7 +226,7 @@ namespace Pegasus.Backend.Core.Repositories.NHibernateSupport
             // place.
             if (Port > 0)
             {
-                connectionBuilder.Port = (uint)Port;
+                connectionBuilder.Port = Port;
             }
 
             if (UseIntegratedSecurity)
