@@ -76,7 +76,7 @@ namespace Pegasus.Backend.Core.Repositories.Tests
       Assert.Equal(SupportedDatabaseEngines.MariaDB, configuration.DatabaseEngine);
       Assert.Equal("db.lab", configuration.Address);
       Assert.Equal(3307, configuration.Port);
-      Assert.Equal("NanoDropOneData", configuration.DatabaseName);
+      Assert.Equal(DatabaseHelper.DefaultDatabaseName, configuration.DatabaseName);
       Assert.Equal("analyst", configuration.Account.UserName);
       Assert.Equal("legacy", configuration.Account.Password.Decrypt());
       Assert.Null(configuration.Password);
@@ -180,7 +180,7 @@ namespace Pegasus.Backend.Core.Repositories.Tests
       var brimerel = Settings(SupportedDatabaseEngines.BrimerelDatabase).ApplyConfiguration(new Configuration());
       var brimerelConnection = new MySqlConnectionStringBuilder(brimerel.GetProperty(Environment.ConnectionString));
       var servicePassword = DatabaseHelper.PasswordForDefaultUser(new PasswordManagementClient.PasswordManagementClient()).Decrypt();
-      Assert.Equal(("db.lab", "NanoDropOneData", "PegasusUser", servicePassword), (brimerelConnection.Server, brimerelConnection.Database, brimerelConnection.UserID, brimerelConnection.Password));
+      Assert.Equal(("db.lab", DatabaseHelper.DefaultDatabaseName, DatabaseHelper.DefaultUserName, servicePassword), (brimerelConnection.Server, brimerelConnection.Database, brimerelConnection.UserID, brimerelConnection.Password));
       Assert.Equal(typeof(MySQL57Dialect), DialectOf(brimerel));
 
       var noUser = Settings(SupportedDatabaseEngines.MariaDB);
