@@ -280,6 +280,16 @@ namespace Pegasus.Backend.Core.Repositories.NHibernateSupport
                 // Build a new configuration and connect
                 Configuration config = ApplyConfiguration(new Configuration());
 
+                // Reading Connection opens it, so a wrong address or account fails here.
+                bool ConnectionOpens()
+                {
+                    using (var factory = config.BuildSessionFactory())
+                    using (var session = factory.OpenSession())
+                    {
+                        return session.Connection.State == ConnectionState.Open;
+                    }
+                }
+
                 // Under integrated security the session is opened while impersonating the account,
                 // so the account and its password must be present here even though the connection
                 // string omits them.
@@ -287,23 +297,11 @@ namespace Pegasus.Backend.Core.Repositories.NHibernateSupport
                 {
                     using (SafeAccessTokenHandle token = NetworkHelper.LogonUser(Account.UserName, Account.Password, Logon32Type.Service))
                     {
-                        return WindowsIdentity.RunImpersonated(token, () =>
-                        {
-                            using (var factory = config.BuildSessionFactory())
-                            using (var session = factory.OpenSession())
-                            {
-                                return session.Connection.State == ConnectionState.Open;
-                            }
-                        });
+                        return WindowsIdentity.RunImpersonated(token, ConnectionOpens);
                     }
                 }
 
-                // Reading Connection opens it, so a wrong address or account fails here.
-                using (var factory = config.BuildSessionFactory())
-                using (var session = factory.OpenSession())
-                {
-                    return session.Connection.State == ConnectionState.Open;
-                }
+                return ConnectionOpens();
             }
             catch (Exception ex)
             {
